@@ -30,7 +30,7 @@ internal sealed class SoccerClientSettings
     /// </summary>
     internal const int MaxPages = 6;
 
-    public string pmgo_url { get; set; }
+    public string quamedex_url { get; set; }
     public string server_id { get; set; }
     public string server_name { get; set; }
     public string server_url { get; set; }
@@ -39,7 +39,7 @@ internal sealed class SoccerClientSettings
 
     /// <summary>
     /// The value from DataServerDirectory.Url must use HTTPS, otherwise this throws; Load calls it
-    /// only as a check on pmgo_url.
+    /// only as a check on quamedex_url.
     /// </summary>
     internal static string MainAddress(string address)
     { string url=DataServerDirectory.Url(address);
@@ -80,9 +80,9 @@ internal sealed class SoccerClientSettings
         if (value == null || value.max_pages < 1 || value.max_pages > MaxPages
            || String.IsNullOrWhiteSpace(value.device) || value.device.Length > 80
            || String.IsNullOrWhiteSpace(value.server_id)) throw new InvalidDataException("保存的足球子服配置无效");
-        // pmgo_url is only checked here; server_url is replaced by its DataServerDirectory.Url
+        // quamedex_url is only checked here; server_url is replaced by its DataServerDirectory.Url
         // form.
-        MainAddress(value.pmgo_url);value.server_url=DataServerDirectory.Url(value.server_url);
+        MainAddress(value.quamedex_url);value.server_url=DataServerDirectory.Url(value.server_url);
 
         return value;
     }
@@ -339,12 +339,12 @@ internal sealed class DataServerChoice
   public override string ToString(){ return name+" · "+public_ip+" · "+provider; }
 }
 internal sealed class DataDirectorySettings
-{ public string pmgo_url { get; set; }
+{ public string quamedex_url { get; set; }
   public List<DataServerChoice> servers { get; set; }
   public Dictionary<string,string> targets { get; set; }
   /// <summary>
   /// The constructor makes sure the server list and targets are never null, even when a
   /// deserialized document omits them.
   /// </summary>
-  public DataDirectorySettings(){ pmgo_url=""; servers=new List<DataServerChoice>(); targets=new Dictionary<string,string>(); }
+  public DataDirectorySettings(){ quamedex_url=""; servers=new List<DataServerChoice>(); targets=new Dictionary<string,string>(); }
 }
