@@ -34,8 +34,7 @@ namespace Microsoft.Web.WebView2.Core {
 
         /// <summary>
         /// Starts chromium on userDataFolder with the given switches and a DevTools port of its own
-        /// choosing, which it writes to DevToolsActivePort; the browser is killed when the program
-        /// exits.
+        /// choosing, which it writes to DevToolsActivePort.
         /// </summary>
         public static async Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder, CoreWebView2EnvironmentOptions options) {
             Directory.CreateDirectory(userDataFolder);
@@ -43,7 +42,10 @@ namespace Microsoft.Web.WebView2.Core {
             File.Delete(portFile);
             string arguments = "--headless --no-sandbox --disable-gpu --disable-quic --no-first-run --disable-background-networking --disable-component-update --disable-sync --remote-debugging-port=0 --user-data-dir=\"" + userDataFolder + "\" " + options.Arguments + " about:blank";
             var browser = Process.Start(new ProcessStartInfo(Path.Combine(browserExecutableFolder ?? "", "chromium"), arguments) { UseShellExecute = false });
-            AppDomain.CurrentDomain.ProcessExit += (sender, args) => { try { browser.Kill(); } catch { } };
+            // The browser ends with the program, or with the AppDomain that a test runner unloads.
+            EventHandler end = (sender, args) => { try { browser.Kill(); } catch { } };
+            AppDomain.CurrentDomain.ProcessExit += end;
+            AppDomain.CurrentDomain.DomainUnload += end;
             string[] lines = new string[0];
             for (int wait = 0; lines.Length < 2; wait++) {
                 if (browser.HasExited || wait > 200) throw new InvalidOperationException("chromium 未能启动");
