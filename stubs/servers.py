@@ -48,8 +48,9 @@ def certificates(folder):
         subprocess.run(['update-ca-certificates'], **quiet)
     if shutil.which('certutil'):
         nss = 'sql:' + os.path.expanduser('~/.pki/nssdb')
-        os.makedirs(os.path.expanduser('~/.pki/nssdb'), exist_ok=True)
-        subprocess.run(['certutil', '-d', nss, '-N', '--empty-password'], stdout=subprocess.DEVNULL, stderr=subprocess.DEVNULL)
+        if not os.path.exists(os.path.expanduser('~/.pki/nssdb/cert9.db')):
+            os.makedirs(os.path.expanduser('~/.pki/nssdb'), exist_ok=True)
+            subprocess.run(['certutil', '-d', nss, '-N', '--empty-password'], stdin=subprocess.DEVNULL, **quiet)
         subprocess.run(['certutil', '-d', nss, '-D', '-n', CA_NAME], stdout=subprocess.DEVNULL, stderr=subprocess.DEVNULL)
         subprocess.run(['certutil', '-d', nss, '-A', '-t', 'C,,', '-n', CA_NAME, '-i', ca], **quiet)
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
@@ -287,11 +288,8 @@ class Site(Handler):
         self.reply(200, MATCH_PAGE % (names[0], score, names[1], status), 'text/html; charset=utf-8')
 
 
-class Proxy(BaseHTTPRequestHandler):
+class Proxy(Handler):
     """Answers CONNECT to the two sites with the stub CA's certificate; refuses anything else."""
-
-    def log_message(self, format, *args):
-        pass
 
     def do_CONNECT(self):
         host, _, port = self.path.rpartition(':')

@@ -77,8 +77,10 @@ namespace Microsoft.Web.WebView2.Core {
         internal void Forget(CoreWebView2 page) {
             CoreWebView2 removed;
             pages.TryRemove(page.Session, out removed);
-            Send(null, "Target.closeTarget", Json.Serialize(new { targetId = page.Target })).ContinueWith(task => task.Exception);
+            CloseTarget(page.Target);
         }
+
+        internal void CloseTarget(string target) { Send(null, "Target.closeTarget", Json.Serialize(new { targetId = target })).ContinueWith(task => task.Exception); }
 
         /// <summary>
         /// Sends one command, on the browser (session null) or on a page's session, and returns its
@@ -206,7 +208,7 @@ namespace Microsoft.Web.WebView2.Core {
             context.Post(state => {
                 var request = new CoreWebView2NewWindowRequestedEventArgs();
                 NewWindowRequested?.Invoke(this, request);
-                if (request.Handled) environment.Send(null, "Target.closeTarget", environment.Json.Serialize(new { targetId = target })).ContinueWith(task => task.Exception);
+                if (request.Handled) environment.CloseTarget(target);
             }, null);
         }
 
