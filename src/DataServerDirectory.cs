@@ -3,7 +3,8 @@
  * that list from a main server. Url normalizes and checks every address before it is stored or
  * requested. Load decrypts the file and falls back to a fresh settings object when the file cannot
  * be read. Remember and Cache write through Update, which takes a named mutex and does a
- * read-modify-write, so concurrent clients do not overwrite each other's changes. Fetch sends the
+ * read-modify-write, so concurrent clients do not overwrite each other's changes; a file that
+ * exists but cannot be read fails the save instead of being overwritten. Fetch sends the
  * token request and hands the JSON body to Parse, which drops unusable entries and duplicates.
  */
 using System;
@@ -41,7 +42,7 @@ internal static class DataServerDirectory
         return u.AbsoluteUri.TrimEnd('/');
     }
 
-    internal static DataDirectorySettings Load(string root = null)
+    internal static DataDirectorySettings Load(string root = null, bool saving = false)
     {
         try
         {
@@ -53,8 +54,10 @@ internal static class DataServerDirectory
             if (data == null || data.servers == null || data.targets == null) throw new InvalidDataException();
             return data;
         }
-        catch (IOException) { return new DataDirectorySettings(); }
-        catch (UnauthorizedAccessException) { return new DataDirectorySettings(); }
+        // A save must not overwrite a file that exists but cannot be read right now.
+        catch (IOException) when (!saving) { return new DataDirectorySettings(); }
+        catch (UnauthorizedAccessException) when (!saving) { return new DataDirectorySettings(); }
+        catch (InvalidDataException) { return new DataDirectorySettings(); }
         catch (CryptographicException) { return new DataDirectorySettings(); }
         catch (ArgumentException) { return new DataDirectorySettings(); }
         catch (InvalidOperationException) { return new DataDirectorySettings(); }
@@ -89,7 +92,7 @@ internal static class DataServerDirectory
                 if (!owns) throw new IOException("连接配置正在由另一客户端保存，请重试");
                 // The file is reloaded inside the lock so changes saved by another client since
                 // this one last read it are kept.
-                var data = Load(root);
+                var data = Load(root, true);
                 change(data);
                 string directory = root ?? Root;
                 Directory.CreateDirectory(directory);

@@ -36,6 +36,9 @@ public class JobTests : IDisposable {
         var saved = DataServerDirectory.Load(folder);
         Assert.Equal("https://main.example", saved.quamedex_url);
         Assert.Equal("足球子服 · 10.0.0.1 · p", saved.servers.Single().ToString());
+        using (File.Open(Path.Combine(folder, "directory.dat"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Throws<IOException>(() => DataServerDirectory.Cache("https://main.example/", new List<DataServerChoice>(), folder));
+        Assert.Single(DataServerDirectory.Load(folder).servers);
     }
 
     [Fact]

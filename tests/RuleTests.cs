@@ -5,6 +5,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -68,6 +70,8 @@ public class RuleTests {
         var loaded = DataServerDirectory.Load(folder);
         Assert.Empty(loaded.servers);
         Assert.Equal("", loaded.quamedex_url);
+        File.WriteAllBytes(Path.Combine(folder, "directory.dat"), ProtectedData.Protect(Encoding.UTF8.GetBytes("{\"servers\":null}"), null, DataProtectionScope.CurrentUser));
+        Assert.Empty(DataServerDirectory.Load(folder).servers);
         Directory.Delete(folder, true);
     }
 
