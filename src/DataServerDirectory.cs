@@ -133,12 +133,12 @@ internal static class DataServerDirectory
         // The expected shape is {"status":"success","data":{"servers":[...]}}; any other shape
         // throws.
         var root = Json.Deserialize<Dictionary<string, object>>(body);
-        object status, status2;
+        object status, servers;
         Dictionary<string, object> data = root != null && root.TryGetValue("data", out status) ? status as Dictionary<string, object> : null;
-        if (root == null || !root.TryGetValue("status", out status) || Convert.ToString(status) != "success" || data == null || !data.TryGetValue("servers", out status2)) throw new InvalidOperationException("QUAMEDEX 返回的服务器列表格式无效");
+        if (root == null || !root.TryGetValue("status", out status) || Convert.ToString(status) != "success" || data == null || !data.TryGetValue("servers", out servers)) throw new InvalidOperationException("QUAMEDEX 返回的服务器列表格式无效");
         // The servers value is turned back into JSON and read again so it maps onto typed
         // DataServerChoice objects.
-        var list = Json.Deserialize<List<DataServerChoice>>(Json.Serialize(status2));
+        var list = Json.Deserialize<List<DataServerChoice>>(Json.Serialize(servers));
         if (list == null) throw new InvalidOperationException("服务器列表为空值");
         var result = new List<DataServerChoice>(); var ids = new HashSet<string>();
         foreach (var item in list)
