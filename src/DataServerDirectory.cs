@@ -118,7 +118,7 @@ internal static class DataServerDirectory
                 if (response.StatusCode == HttpStatusCode.Unauthorized) throw new InvalidOperationException("主服拒绝了该 Token，请重新复制");
                 int status = (int)response.StatusCode;
                 if (status >= 300 && status < 400) throw new InvalidOperationException("地址发生跳转，请核对 QUAMEDEX 主服");
-                if (!response.IsSuccessStatusCode) throw new InvalidOperationException("服务器列表读取失败（HTTP " + (int)response.StatusCode + "），请检查 QUAMEDEX 地址及主服版本");
+                if (!response.IsSuccessStatusCode) throw new InvalidOperationException("服务器列表读取失败（HTTP " + status + "），请检查 QUAMEDEX 地址及主服版本");
                 string body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 // Cancellation is checked again here because ReadAsStringAsync does not take the
                 // token.

@@ -222,7 +222,7 @@ internal sealed class SoccerObservationUpload
 
 internal sealed class CalendarSchedule
 { internal const string DefaultTimes="06:00,14:00,20:00";
-  public string times="06:00,14:00,20:00";public bool enabled=true;public double next_at;
+  public string times=DefaultTimes;public bool enabled=true;public double next_at;
   /// <summary>
   /// Accepts hours with an optional minute, e.g. "20:00, 6，14：00" becomes "06:00,14:00,20:00".
   /// Times are sorted and duplicates collapse. An empty item, as from a trailing comma, fails the
