@@ -75,8 +75,8 @@ internal sealed class SoccerClientSettings
         byte[] plain = ProtectedData.Unprotect(File.ReadAllBytes(path), null, DataProtectionScope.CurrentUser);
         var serializer=new JavaScriptSerializer();
         SoccerClientSettings value = serializer.Deserialize<SoccerClientSettings>(Encoding.UTF8.GetString(plain));
-        // Rules kept: max_pages is 1 to MaxPages, device is non-blank and at most 80 characters,
-        // server_id is non-blank.
+        // max_pages must be 1 to MaxPages, device non-blank and at most 80 characters, and
+        // server_id non-blank.
         if (value == null || value.max_pages < 1 || value.max_pages > MaxPages
            || String.IsNullOrWhiteSpace(value.device) || value.device.Length > 80
            || String.IsNullOrWhiteSpace(value.server_id)) throw new InvalidDataException("保存的足球子服配置无效");
@@ -141,7 +141,7 @@ internal static class SoccerConnection
     return new HttpClientHandler { AllowAutoRedirect=false, UseProxy=proxy.Length>0, Proxy=proxy.Length==0?null:new WebProxy(proxy,false), MaxConnectionsPerServer=16 };
   }
   /// <summary>
-  /// These are Chromium command-line switches, presumably for the WebView2 browser. With no proxy,
+  /// Chromium command-line switches for the WebView2 browser environment. With no proxy,
   /// the browser is forced to connect directly rather than use system proxy settings.
   /// </summary>
   internal static string BrowserArguments(string proxy)
